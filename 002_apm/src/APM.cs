@@ -367,6 +367,115 @@ namespace apm
 
 
         /// <summary>
+        /// <para>Copies the context of the current thread into requestinfo, a new array of
+        /// CONTEXT_SIZE bytes that stays zero when there is no context or no library.</para>
+        /// </summary>
+        /// <param name="requestinfo">the context of the current thread.</param>
+        /// <return>true if the current thread has a context.</return>
+        internal static bool GetContext(out byte[] requestinfo)
+        {
+            requestinfo = new byte[CONTEXT_SIZE];
+            unsafe
+            {
+                fixed (byte* buffer = requestinfo)
+                {
+                    if (has32BitLibrary)
+                    {
+                        try
+                        {
+                            return GetContext32Stub(buffer);
+                        }
+                        catch (System.DllNotFoundException) { has32BitLibrary = false; }
+                        catch (System.BadImageFormatException) { has32BitLibrary = false; }
+                    }
+                    if (has64BitLibrary)
+                    {
+                        try
+                        {
+                            return GetContext64Stub(buffer);
+                        }
+                        catch (System.DllNotFoundException) { has64BitLibrary = false; }
+                        catch (System.BadImageFormatException) { has64BitLibrary = false; }
+                    }
+                }
+            }
+            return false;
+        }
+
+
+        /// <summary>
+        /// <para>Copies the sync mark of the current thread into syncMark, a new array of
+        /// CONTEXT_SIZE bytes that stays zero when there is no context or no library.</para>
+        /// </summary>
+        /// <param name="syncMark">the sync mark of the current thread.</param>
+        /// <return>true if the current thread has an open context.</return>
+        internal static bool GetSyncMark(out byte[] syncMark)
+        {
+            syncMark = new byte[CONTEXT_SIZE];
+            unsafe
+            {
+                fixed (byte* buffer = syncMark)
+                {
+                    if (has32BitLibrary)
+                    {
+                        try
+                        {
+                            return GetSyncMark32Stub(buffer);
+                        }
+                        catch (System.DllNotFoundException) { has32BitLibrary = false; }
+                        catch (System.BadImageFormatException) { has32BitLibrary = false; }
+                    }
+                    if (has64BitLibrary)
+                    {
+                        try
+                        {
+                            return GetSyncMark64Stub(buffer);
+                        }
+                        catch (System.DllNotFoundException) { has64BitLibrary = false; }
+                        catch (System.BadImageFormatException) { has64BitLibrary = false; }
+                    }
+                }
+            }
+            return false;
+        }
+
+
+        /// <summary>
+        /// <para>Sets the sync mark received from another tier on the current thread.</para>
+        /// </summary>
+        /// <param name="syncMark">a sync mark, e.g. obtained from GetSyncMark.</param>
+        /// <return></return>
+        internal static void SetSyncMark(byte[] syncMark)
+        {
+            unsafe
+            {
+                fixed (byte* buffer = syncMark)
+                {
+                    if (has32BitLibrary)
+                    {
+                        try
+                        {
+                            SetSyncMark32Stub(buffer);
+                            return;
+                        }
+                        catch (System.DllNotFoundException) { has32BitLibrary = false; }
+                        catch (System.BadImageFormatException) { has32BitLibrary = false; }
+                    }
+                    if (has64BitLibrary)
+                    {
+                        try
+                        {
+                            SetSyncMark64Stub(buffer);
+                        }
+                        catch (System.DllNotFoundException) { has64BitLibrary = false; }
+                        catch (System.BadImageFormatException) { has64BitLibrary = false; }
+                    }
+                }
+            }
+        }
+
+
+        /// <summary>
         /// <para>Specifies whether the current thread has an opened context or not.</para>
         /// </summary>
         /// <param name="level">the minimum level of an active event. Events with this

@@ -449,16 +449,54 @@ namespace apm
         /// APM.APMApplication.GetContext(byte[] requestinfo).</para>
         /// </summary>
         /// <param name="requestinfo">The request information or header to be sent with the
-        /// backend function as an out parameter.</param> 
+        /// backend function as a ref parameter.</param> 
         /// <return>True if there was a current context of the application. In case of
         /// true, the function returns the request information of the current context. In case
         /// of false, in some circumstances it may be an error. Anyway no information is
         /// returned next to the current context information.</return>
-        public bool GetContext(out byte[] requestinfo)
+        public bool GetContext(ref byte[] requestinfo)
         {
             // This delegates to the static APM members, which act on the current thread and do not
             // use this object's handle.
             return APM.GetContext(out requestinfo);
+        }
+
+
+        /// <summary>
+        /// <para>Attaches the current thread to the received request information (context) of
+        /// another thread or tier, e.g. the header of an incoming request, so that what follows
+        /// belongs to that transaction.</para>
+        /// </summary>
+        /// <param name="requestinfo">Request information (context) received from the calling
+        /// application, e.g. obtained there from GetContext or GetSyncMark.</param>
+        /// <return></return>
+        public void AttachContext(byte[] requestinfo)
+        {
+            unsafe
+            {
+                fixed (byte* buffer = requestinfo)
+                {
+                    if (APM.has32BitLibrary)
+                    {
+                        try
+                        {
+                            AttachContext32Stub(applicationHandle, buffer);
+                            return;
+                        }
+                        catch (System.DllNotFoundException) { APM.has32BitLibrary = false; }
+                        catch (System.BadImageFormatException) { APM.has32BitLibrary = false; }
+                    }
+                    if (APM.has64BitLibrary)
+                    {
+                        try
+                        {
+                            AttachContext64Stub(applicationHandle, buffer);
+                        }
+                        catch (System.DllNotFoundException) { APM.has64BitLibrary = false; }
+                        catch (System.BadImageFormatException) { APM.has64BitLibrary = false; }
+                    }
+                }
+            }
         }
 
 
@@ -498,13 +536,13 @@ namespace apm
         /// used on page access time and displayed on the page. This method is equivalent to the c++
         /// method APM.APMApplication.GetSyncMark(byte[] syncMark).</para>
         /// </summary>
-        /// <param name="syncMark">The sync mark as an out parameter.</param> 
+        /// <param name="syncMark">The sync mark as a ref parameter.</param> 
         /// <return>true if there is an open context in the current thread.In this case the
         /// variable syncMark contains the current synchronization mark. false is returned if the
         /// current thread has no active context. Only in this case the return value syncMark is
         /// set to the default context of the current application (pertaining to the current
         /// thread).</return>
-        public bool GetSyncMark(out byte[] syncMark)
+        public bool GetSyncMark(ref byte[] syncMark)
         {
             // The sync mark is read from the current thread and not from this application handle.
             return APM.GetSyncMark(out syncMark);
