@@ -3,14 +3,14 @@ export LD_LIBRARY_PATH := $(CURDIR)/stubs/softwaretelemetry
 export SOFTWARETELEMETRY_LOG ?= $(CURDIR)/.run/telemetry.log
 
 build: $(LIB)
+	mkdir -p .run
 	dotnet build OnlineShop.slnx
 
 $(LIB): stubs/softwaretelemetry/softwaretelemetry.c
 	gcc -shared -fPIC -O2 -Wall -o $@ $<
 
-test: build
-	mkdir -p .run
-	dotnet test tests --no-build
+test:
+	./start.sh dotnet test tests --no-build
 
 example: build
 	mono 002_apm/example/bin/Debug/net48/Example.exe

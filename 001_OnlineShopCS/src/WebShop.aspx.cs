@@ -231,6 +231,8 @@ public class WebShop : System.Web.UI.Page
                g_application.SetSyncMark(Convert.FromBase64String(syncMark));
            StreamReader sr = new StreamReader(response.GetResponseStream());
            sr.ReadToEnd();
+           sr.Close();
+           response.Close();
        }
        catch
        {
@@ -269,6 +271,8 @@ public class WebShop : System.Web.UI.Page
 
            StreamReader sr = new StreamReader(response.GetResponseStream());
            sr.ReadToEnd();
+           sr.Close();
+           response.Close();
        }
        catch
        {
