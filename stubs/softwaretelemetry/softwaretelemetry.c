@@ -23,7 +23,6 @@ typedef uint16_t wchar16;
 /* One registered application or module, or a transaction detached from its thread. */
 struct entry {
     uint64_t handle;
-    int isModule;
     char *name;
     char *names;              /* registered events or filter values: ";key=description" each */
     uint8_t context[CONTEXT_SIZE];
@@ -134,11 +133,10 @@ static void line(const char *format, ...)
     fflush(f);
 }
 
-static struct entry *addEntry(int isModule, char *name)
+static struct entry *addEntry(char *name)
 {
     struct entry *e = calloc(1, sizeof *e);
     e->handle = ++lastHandle;
-    e->isModule = isModule;
     e->name = name;
     e->next = entries;
     entries = e;
@@ -188,7 +186,7 @@ uint32_t APMCSRegisterApplication(const wchar16 *applName, const wchar16 *applId
     char *id = utf8(applId), *tier = utf8(applTier), *tierId = utf8(applTierId);
     (void)enumAppFilterValues;
     pthread_mutex_lock(&lock);
-    struct entry *e = addEntry(0, utf8(applName));
+    struct entry *e = addEntry(utf8(applName));
     line("register-application handle=%llu name=\"%s\" id=\"%s\" tier=\"%s\" tierid=\"%s\"",
          (unsigned long long)e->handle, e->name, id, tier, tierId);
     uint32_t handle = (uint32_t)e->handle;
@@ -304,7 +302,7 @@ int APMDetachThread(uint64_t *transaction)
     if (!hasContext)
         return 0;
     pthread_mutex_lock(&lock);
-    struct entry *e = addEntry(0, NULL);
+    struct entry *e = addEntry(NULL);
     memcpy(e->context, context, CONTEXT_SIZE);
     e->application = contextApplication;
     *transaction = e->handle;
@@ -350,7 +348,7 @@ int APMIsCompatible(uint32_t size, uint8_t *message)
 uint32_t APMCSRegisterModule(const wchar16 *moduleName)
 {
     pthread_mutex_lock(&lock);
-    struct entry *e = addEntry(1, utf8(moduleName));
+    struct entry *e = addEntry(utf8(moduleName));
     line("register-module handle=%llu name=\"%s\"", (unsigned long long)e->handle, e->name);
     uint32_t handle = (uint32_t)e->handle;
     pthread_mutex_unlock(&lock);
@@ -449,55 +447,45 @@ struct param *APMParamFree(struct param *param)
 
 /* ---- reports ---- */
 
+/* One report line: its kind, the application, three named strings and what follows them. */
+static void report(const char *kind, uint32_t application, const char *firstName, const wchar16 *first,
+                   const char *secondName, const wchar16 *second, const char *thirdName, const wchar16 *third,
+                   const char *rest)
+{
+    char *a = utf8(first), *b = utf8(second), *c = utf8(third);
+    pthread_mutex_lock(&lock);
+    line("%s application=\"%s\" %s=\"%s\" %s=\"%s\" %s=\"%s\"%s", kind, nameOf(application), firstName, a,
+         secondName, b, thirdName, c, rest);
+    pthread_mutex_unlock(&lock);
+    free(a);
+    free(b);
+    free(c);
+}
+
 void APMCSReport(uint32_t application, const wchar16 *filterValue, const wchar16 *reportKey,
                  const wchar16 *description)
 {
-    char *value = utf8(filterValue), *key = utf8(reportKey), *text = utf8(description);
-    pthread_mutex_lock(&lock);
-    line("report application=\"%s\" filter=\"%s\" key=\"%s\" description=\"%s\"", nameOf(application), value, key,
-         text);
-    pthread_mutex_unlock(&lock);
-    free(value);
-    free(key);
-    free(text);
+    report("report", application, "filter", filterValue, "key", reportKey, "description", description, "");
 }
 
 void APMCSReportValue(uint32_t application, const wchar16 *reportKey, const wchar16 *valueKey,
                       const wchar16 *value)
 {
-    char *report = utf8(reportKey), *key = utf8(valueKey), *text = utf8(value);
-    pthread_mutex_lock(&lock);
-    line("report-value application=\"%s\" key=\"%s\" name=\"%s\" value=\"%s\"", nameOf(application), report, key,
-         text);
-    pthread_mutex_unlock(&lock);
-    free(report);
-    free(key);
-    free(text);
+    report("report-value", application, "key", reportKey, "name", valueKey, "value", value, "");
 }
 
 void APMCSReportContent(uint32_t application, const wchar16 *reportKey, const wchar16 *fileName,
                         const wchar16 *mimeType, const uint8_t *data, uint64_t size)
 {
-    char *key = utf8(reportKey), *name = utf8(fileName), *type = utf8(mimeType);
+    char rest[32];
     (void)data;
-    pthread_mutex_lock(&lock);
-    line("report-content application=\"%s\" key=\"%s\" file=\"%s\" type=\"%s\" size=%llu", nameOf(application), key,
-         name, type, (unsigned long long)size);
-    pthread_mutex_unlock(&lock);
-    free(key);
-    free(name);
-    free(type);
+    snprintf(rest, sizeof rest, " size=%llu", (unsigned long long)size);
+    report("report-content", application, "key", reportKey, "file", fileName, "type", mimeType, rest);
 }
 
 void APMCSReportFile(uint32_t application, const wchar16 *reportKey, const wchar16 *fileName,
                      const wchar16 *mimeType, void *stream)
 {
-    char *key = utf8(reportKey), *name = utf8(fileName), *type = utf8(mimeType);
     (void)stream;
-    pthread_mutex_lock(&lock);
-    line("report-file application=\"%s\" key=\"%s\" file=\"%s\" type=\"%s\"", nameOf(application), key, name, type);
-    pthread_mutex_unlock(&lock);
-    free(key);
-    free(name);
-    free(type);
+    report("report-file", application, "key", reportKey, "file", fileName, "type", mimeType, "");
 }
