@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using apm;
@@ -90,7 +91,12 @@ public class SdkTests
         application.Report("Job4 Filter", "Job4/Report", "Job4 description");
         application.ReportValue("Job4/Report", "Job4 Key", "12");
         application.ReportContent("Job4/Report", "job4.bin", "application/octet-stream", ref data);
-        application.ReportFile("Job4/Report", "job4.txt", "text/plain", new MemoryStream(new byte[] { 1, 2, 3 }));
+        // The 32-bit library is missing here: its call throws and the 64-bit one sends the file.
+        MemoryStream file = new MemoryStream(new byte[] { 1, 2, 3 });
+        APM.has32BitLibrary = true;
+        application.ReportFile("Job4/Report", "job4.txt", "text/plain", file);
+
+        Assert.Equal(0, Marshal.Release(Marshal.GetIUnknownForObject(file)));
 
         Assert.Single(AgentLog.Own("report application=\"Job4 App\" filter=\"Job4 Filter\" key=\"Job4/Report\" description=\"Job4 description\""));
         Assert.Single(AgentLog.Own("report-value application=\"Job4 App\" key=\"Job4/Report\" name=\"Job4 Key\" value=\"12\""));

@@ -725,11 +725,9 @@ namespace apm
                     // which is on the wrapper interface, not the .NET interface.
                     IntPtr iUnknownForObject = Marshal.GetIUnknownForObject(stream);
                     // The reference taken by GetIUnknownForObject must be balanced by exactly one
-                    // Release after the native call.
-                    ReportFile32(applicationHandle, reportkey, filename, mimetype, iUnknownForObject);
-                    // The release happens only on success. If the call throws, execution jumps
-                    // straight to the catch blocks.
-                    Marshal.Release(iUnknownForObject);
+                    // Release after the native call, also when the call throws.
+                    try { ReportFile32(applicationHandle, reportkey, filename, mimetype, iUnknownForObject); }
+                    finally { Marshal.Release(iUnknownForObject); }
                     return;
                 }
                 catch (System.EntryPointNotFoundException) { }
@@ -745,10 +743,10 @@ namespace apm
                     // Need to hand the interface of the stream object to get "QueryInterface"
                     // which is on the wrapper interface, not the .NET interface.
                     IntPtr iUnknownForObject = Marshal.GetIUnknownForObject(stream);
-                    // The native call must finish using the pointer before the Release on the next
-                    // line drops this reference.
-                    ReportFile64(applicationHandle, reportkey, filename, mimetype, iUnknownForObject);
-                    Marshal.Release(iUnknownForObject);
+                    // The native call must finish using the pointer before the Release in the
+                    // finally drops this reference.
+                    try { ReportFile64(applicationHandle, reportkey, filename, mimetype, iUnknownForObject); }
+                    finally { Marshal.Release(iUnknownForObject); }
                 }
                 catch (System.EntryPointNotFoundException) { }
                 catch (System.DllNotFoundException) { APM.has64BitLibrary = false; }
