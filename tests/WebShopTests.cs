@@ -137,6 +137,30 @@ public class WebShopTests : IClassFixture<WebShopTests.RestartedServices>
         Assert.Equal("{\"stock\":\"online\",\"repository\":\"online\"}", answer);
     }
 
+    static void CheckStockServiceWithoutSettings()
+    {
+        AppDomain.CurrentDomain.SetData("online", new WebShop().CheckStockService());
+    }
+
+    // A shop in its own domain over a registry without the settings key uses the default URLs.
+    [Fact]
+    public void WithoutItsSettingsKeyTheShopReachesTheStockServiceAtItsDefaultUrl()
+    {
+        string settings = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry without settings"));
+        AppDomain shop = AppDomain.CreateDomain("Without settings", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            shop.DoCallBack(CheckStockServiceWithoutSettings);
+            Assert.True((bool)shop.GetData("online"));
+        }
+        finally
+        {
+            AppDomain.Unload(shop);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", settings);
+        }
+    }
+
     [Fact]
     public void OptionsShowAndSaveTheSettingsThatTheShopUses()
     {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Web;
 using System.Web.Security;
 using System.Web.UI;
@@ -43,33 +44,39 @@ public class WebShop : System.Web.UI.Page
     protected TextBox availability;
 
     public static bool g_registered = false;
+    static readonly object g_registerlock = new object();
 
     public WebShop()
     {
-        if (g_registered == false)
+        lock (g_registerlock)
         {
-            g_application = new APMApplication("Evnerix app.telemetry", "Demo", "Frontend Service", "Online Shop");
-            g_application.RegisterFilterValue("Article ID", "Query");
-            g_application.RegisterFilterValue("AJAX Request", "Online Check");
+            if (g_registered == false)
+            {
+                g_application = new APMApplication("Evnerix app.telemetry", "Demo", "Frontend Service", "Online Shop");
+                g_application.RegisterFilterValue("Article ID", "Query");
+                g_application.RegisterFilterValue("AJAX Request", "Online Check");
 
-            g_samplemodule = new APMModule("C# Service");
-            g_samplemodule.RegisterEvent(EVENT_PROCESS_START, "Process Request Start", "");
-            g_samplemodule.RegisterEvent(EVENT_PROCESS_PARAMS, "Process Parameters", "Thread Counter;Request Size");
-            g_samplemodule.RegisterEvent(EVENT_PROCESS_END, "Process Request End", "");
+                g_samplemodule = new APMModule("C# Service");
+                g_samplemodule.RegisterEvent(EVENT_PROCESS_START, "Process Request Start", "");
+                g_samplemodule.RegisterEvent(EVENT_PROCESS_PARAMS, "Process Parameters", "Thread Counter;Request Size");
+                g_samplemodule.RegisterEvent(EVENT_PROCESS_END, "Process Request End", "");
 
-            g_repositorymodule = new APMModule("Repository Request");
-            g_repositorymodule.RegisterEvent(EVENT_GET_REPOSITORY_DATA, "Get Repository Data", "Request Size");
-            g_repositorymodule.RegisterEvent(EVENT_GET_REPOSITORY_DATA_REQUEST, "Get Repository Data", "");
+                g_repositorymodule = new APMModule("Repository Request");
+                g_repositorymodule.RegisterEvent(EVENT_GET_REPOSITORY_DATA, "Get Repository Data", "Request Size");
+                g_repositorymodule.RegisterEvent(EVENT_GET_REPOSITORY_DATA_REQUEST, "Get Repository Data", "");
 
-            g_stockmodule = new APMModule("Stock Request");
-            g_stockmodule.RegisterEvent(EVENT_GET_STOCK_SERVICE_DATA, "Get Stock Data", "Thread Count");
-            g_stockmodule.RegisterEvent(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, "Get Stock Data HTTP Request", "");
-            g_registered = true;
+                g_stockmodule = new APMModule("Stock Request");
+                g_stockmodule.RegisterEvent(EVENT_GET_STOCK_SERVICE_DATA, "Get Stock Data", "Thread Count");
+                g_stockmodule.RegisterEvent(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, "Get Stock Data HTTP Request", "");
+                g_registered = true;
 
+            }
         }
 
         m_requestsize = 1;
         m_workerthreads = 10;
+        m_repositoryserviceurl = "http://localhost:85/OnlineShopRepository/OnlineShopRepository.dll";
+        m_stockserviceurl = "http://localhost:8085/";
 
         try
         {
@@ -79,8 +86,8 @@ public class WebShop : System.Web.UI.Page
 
             m_requestsize = (int)appreg.GetValue("RequestSize", 1);
             m_workerthreads = (int)appreg.GetValue("WorkerThreads", 10);
-            m_repositoryserviceurl = (string)appreg.GetValue("RepositoryServiceUrl", "http://localhost:85/OnlineShopRepository/OnlineShopRepository.dll");
-            m_stockserviceurl = (string)appreg.GetValue("StockServiceUrl", "http://localhost:8085/");
+            m_repositoryserviceurl = (string)appreg.GetValue("RepositoryServiceUrl", m_repositoryserviceurl);
+            m_stockserviceurl = (string)appreg.GetValue("StockServiceUrl", m_stockserviceurl);
         }
         catch
         {
@@ -143,7 +150,7 @@ public class WebShop : System.Web.UI.Page
 
             req.ContentType = "text/plain";
             string parameter = box.Text + "," + offset.ToString() + "," + m_requestsize.ToString();
-            req.ContentLength = parameter.Length;
+            req.ContentLength = Encoding.UTF8.GetByteCount(parameter);
             Stream stream = req.GetRequestStream();
             StreamWriter writer = new StreamWriter(stream);
             writer.Write(parameter);
@@ -161,7 +168,7 @@ public class WebShop : System.Web.UI.Page
             response.Close();
             g_repositorymodule.Event(EVENT_GET_REPOSITORY_DATA_REQUEST, 60, 2); // Checkpoint param: event id, event group ,event marker
 
-        } while (data.Length >= m_requestsize);
+        } while (m_requestsize > 0 && data.Length >= m_requestsize);
 
         description.Text = fulldata;
         g_repositorymodule.Event(EVENT_GET_REPOSITORY_DATA, 60, 2); // Checkpoint param: event id, event group ,event marker
@@ -183,7 +190,7 @@ public class WebShop : System.Web.UI.Page
        req.ContentType = "text/plain";
        g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, 60, 5);
        string parameter = "ID=" + this.box.Text + ",THREADS=" + m_workerthreads.ToString();
-       req.ContentLength = parameter.Length;
+       req.ContentLength = Encoding.UTF8.GetByteCount(parameter);
        Stream stream = req.GetRequestStream();
        StreamWriter writer = new StreamWriter(stream);
        writer.Write(parameter);

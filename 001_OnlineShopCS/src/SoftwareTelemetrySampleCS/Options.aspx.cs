@@ -31,10 +31,13 @@ namespace SoftwareTelemetrySampleCS
             m_workerthreads = Convert.ToInt32(workerthreads.Text);
 
             RegistryKey reg = Registry.LocalMachine.OpenSubKey("Software");
-            RegistryKey apmreg = reg.OpenSubKey("Evnerix app.telemetry", true);
+            RegistryKey apmreg = reg.OpenSubKey("Evnerix app.telemetry", true) ?? Registry.LocalMachine.CreateSubKey(@"Software\Evnerix app.telemetry");
             RegistryKey appreg = apmreg.CreateSubKey("OnlineShopSample");
             appreg.SetValue("RequestSize", m_requestsize, RegistryValueKind.DWord);
             appreg.SetValue("WorkerThreads", m_workerthreads, RegistryValueKind.DWord);
+            appreg.Close();
+            apmreg.Close();
+            reg.Close();
         }
 
    
