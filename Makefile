@@ -13,6 +13,6 @@ test:
 	./start.sh dotnet test tests --no-build
 
 example: build
-	mono 002_apm/example/bin/Debug/net48/Example.exe
+	mono apm/example/bin/Debug/net48/Example.exe
 
 .PHONY: build test example
