@@ -106,19 +106,19 @@ public class WebShop : System.Web.UI.Page
             g_application.AttachContext(telemetry);
         }
 
-        g_samplemodule.Event(EVENT_PROCESS_START, 0, 1);
+        g_samplemodule.Event(EVENT_PROCESS_START, APM.EVENT_LEVEL_LOG, APM.FLAG_ENTER);
 
         APMParameter param = new APMParameter();
         param.AddInt32((uint)m_workerthreads);
         param.AddInt32((uint)m_requestsize);
-        g_samplemodule.EventParam(EVENT_PROCESS_PARAMS, 0, 0, param);
+        g_samplemodule.EventParam(EVENT_PROCESS_PARAMS, APM.EVENT_LEVEL_LOG, APM.FLAG_NONE, param);
 
         GetRepositoryInfo();
         GetStockServiceInfo();
 
-        g_samplemodule.Event(EVENT_PROCESS_END, 0, 2);
+        g_samplemodule.Event(EVENT_PROCESS_END, APM.EVENT_LEVEL_LOG, APM.FLAG_LEAVE);
 
-        byte[] syncmark = new byte[16];
+        byte[] syncmark = new byte[APM.CONTEXT_SIZE];
         g_application.GetSyncMark(ref syncmark);
         string syncmarkstr = Convert.ToBase64String(syncmark);
         this.apmcontext.Value = syncmarkstr;
@@ -129,7 +129,7 @@ public class WebShop : System.Web.UI.Page
 
    public void GetRepositoryInfo()
     {
-       g_repositorymodule.EventStr(EVENT_GET_REPOSITORY_DATA, 60, 1, m_requestsize.ToString()); // Checkpoint param: event id, event group ,event marker, detail description
+       g_repositorymodule.EventStr(EVENT_GET_REPOSITORY_DATA, APM.EVENT_LEVEL_DETAIL, APM.FLAG_ENTER, m_requestsize.ToString()); // Checkpoint param: event id, event group ,event marker, detail description
 
         // we load the data in loop from the service
         int offset = 0;
@@ -139,7 +139,7 @@ public class WebShop : System.Web.UI.Page
         byte[] telemetry = null;
         do
         {
-            g_repositorymodule.Event(EVENT_GET_REPOSITORY_DATA_REQUEST, 60, 1); // Checkpoint param: event id, event group ,event marker
+            g_repositorymodule.Event(EVENT_GET_REPOSITORY_DATA_REQUEST, APM.EVENT_LEVEL_DETAIL, APM.FLAG_ENTER); // Checkpoint param: event id, event group ,event marker
             req = (HttpWebRequest)WebRequest.Create(m_repositoryserviceurl);
             req.Method = "POST";
 
@@ -166,17 +166,17 @@ public class WebShop : System.Web.UI.Page
             offset += m_requestsize;
             sr.Close();
             response.Close();
-            g_repositorymodule.Event(EVENT_GET_REPOSITORY_DATA_REQUEST, 60, 2); // Checkpoint param: event id, event group ,event marker
+            g_repositorymodule.Event(EVENT_GET_REPOSITORY_DATA_REQUEST, APM.EVENT_LEVEL_DETAIL, APM.FLAG_LEAVE); // Checkpoint param: event id, event group ,event marker
 
         } while (m_requestsize > 0 && data.Length >= m_requestsize);
 
         description.Text = fulldata;
-        g_repositorymodule.Event(EVENT_GET_REPOSITORY_DATA, 60, 2); // Checkpoint param: event id, event group ,event marker
+        g_repositorymodule.Event(EVENT_GET_REPOSITORY_DATA, APM.EVENT_LEVEL_DETAIL, APM.FLAG_LEAVE); // Checkpoint param: event id, event group ,event marker
     }
 
    private void GetStockServiceInfo()
    {
-       g_stockmodule.EventStr(EVENT_GET_STOCK_SERVICE_DATA, 60, 1, m_workerthreads.ToString());
+       g_stockmodule.EventStr(EVENT_GET_STOCK_SERVICE_DATA, APM.EVENT_LEVEL_DETAIL, APM.FLAG_ENTER, m_workerthreads.ToString());
 
        HttpWebRequest req = (HttpWebRequest)WebRequest.Create(m_stockserviceurl);
        req.Method = "POST";
@@ -188,7 +188,7 @@ public class WebShop : System.Web.UI.Page
        req.Headers.Add("TelemetryContext", telemetryStr);
 
        req.ContentType = "text/plain";
-       g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, 60, 5);
+       g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, APM.EVENT_LEVEL_DETAIL, APM.FLAG_ENTER | APM.FLAG_WAIT);
        string parameter = "ID=" + this.box.Text + ",THREADS=" + m_workerthreads.ToString();
        req.ContentLength = Encoding.UTF8.GetByteCount(parameter);
        Stream stream = req.GetRequestStream();
@@ -203,11 +203,11 @@ public class WebShop : System.Web.UI.Page
 
        StreamReader sr = new StreamReader(response.GetResponseStream());
        this.availability.Text = sr.ReadToEnd();
-       g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, 60, 6);
+       g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, APM.EVENT_LEVEL_DETAIL, APM.FLAG_LEAVE | APM.FLAG_WAIT);
        sr.Close();
        response.Close();
 
-       g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA, 60, 2);
+       g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA, APM.EVENT_LEVEL_DETAIL, APM.FLAG_LEAVE);
    }
    public bool CheckRepositoryService()
    {
@@ -263,7 +263,7 @@ public class WebShop : System.Web.UI.Page
            req.Headers.Add("TelemetryContext", telemetryStr);
 
            req.ContentType = "text/plain";
-           g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, 60, 5);
+           g_stockmodule.Event(EVENT_GET_STOCK_SERVICE_DATA_REQUEST, APM.EVENT_LEVEL_DETAIL, APM.FLAG_ENTER | APM.FLAG_WAIT);
            string parameter = "ID=,THREADS=10";
            req.ContentLength = parameter.Length;
            Stream stream = req.GetRequestStream();

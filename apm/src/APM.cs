@@ -519,15 +519,15 @@ namespace apm
         public static bool IsConnected()
         {
             // An EntryPointNotFoundException means the library loaded but does not export
-            // APMIsConnected. In that case an active context at level 0 (the lowest level) is used
-            // to decide the answer, and the library flag stays set.
+            // APMIsConnected. In that case an active context at the lowest level (EVENT_LEVEL_LOG)
+            // decides the answer, and the library flag stays set.
             if (has32BitLibrary)
             {
                 try
                 {
                     return IsConnected32();
                 }
-                catch (System.EntryPointNotFoundException) { return HasActiveContext(0); }
+                catch (System.EntryPointNotFoundException) { return HasActiveContext(EVENT_LEVEL_LOG); }
                 catch (System.DllNotFoundException) { has32BitLibrary = false; }
                 catch (System.BadImageFormatException) { has32BitLibrary = false; }
             }
@@ -539,7 +539,7 @@ namespace apm
                 {
                     return IsConnected64();
                 }
-                catch (System.EntryPointNotFoundException) { return HasActiveContext(0); }
+                catch (System.EntryPointNotFoundException) { return HasActiveContext(EVENT_LEVEL_LOG); }
                 catch (System.DllNotFoundException) { has64BitLibrary = false; }
                 catch (System.BadImageFormatException) { has64BitLibrary = false; }
             }
