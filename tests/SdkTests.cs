@@ -18,48 +18,48 @@ public class SdkTests
     [Fact]
     public void ApplicationRegistersFilterValuesIsFoundAsCurrentAndUnregisters()
     {
-        APMApplication application = new APMApplication("Job1 App", "Job1 Id", "Job1 Tier", "Job1 TierId");
-        application.RegisterFilterValue("Job1 Filter", "Job1 filter description");
-        application.CreateContext("Job1 Filter");
-        APMApplication.GetCurrent().Report("Job1 Filter", "Job1/Current", "found");
+        APMApplication application = new APMApplication("Registration App", "Registration Id", "Registration Tier", "Registration TierId");
+        application.RegisterFilterValue("Registration Filter", "Registration filter description");
+        application.CreateContext("Registration Filter");
+        APMApplication.GetCurrent().Report("Registration Filter", "Registration/Current", "found");
         application.ReleaseContext();
         application.Unregister();
 
-        Assert.Single(AgentLog.Own("register-application", "name=\"Job1 App\" id=\"Job1 Id\" tier=\"Job1 Tier\" tierid=\"Job1 TierId\""));
-        Assert.Single(AgentLog.Own("create-context application=\"Job1 App\" filter=\"Job1 Filter\" description=\"Job1 filter description\""));
-        Assert.Single(AgentLog.Own("report application=\"Job1 App\"", "key=\"Job1/Current\""));
-        Assert.Single(AgentLog.Own("unregister-application", "name=\"Job1 App\""));
+        Assert.Single(AgentLog.Own("register-application", "name=\"Registration App\" id=\"Registration Id\" tier=\"Registration Tier\" tierid=\"Registration TierId\""));
+        Assert.Single(AgentLog.Own("create-context application=\"Registration App\" filter=\"Registration Filter\" description=\"Registration filter description\""));
+        Assert.Single(AgentLog.Own("report application=\"Registration App\"", "key=\"Registration/Current\""));
+        Assert.Single(AgentLog.Own("unregister-application", "name=\"Registration App\""));
     }
 
     [Fact]
     public void ModuleSendsPlainStringAndParameterEvents()
     {
-        APMApplication application = new APMApplication("Job2 App", "Job2", "", "");
-        APMModule module = new APMModule("Job2 Module");
-        module.RegisterEvent(7, "Job2 Event", "Count;Total;Name");
+        APMApplication application = new APMApplication("Events App", "Events", "", "");
+        APMModule module = new APMModule("Events Module");
+        module.RegisterEvent(7, "Events Event", "Count;Total;Name");
         application.CreateContext("");
         module.Event(7, APM.EVENT_LEVEL_NORMAL, APM.FLAG_ENTER);
-        module.EventStr(7, APM.EVENT_LEVEL_DETAIL, APM.FLAG_NONE, "Job2 text");
+        module.EventStr(7, APM.EVENT_LEVEL_DETAIL, APM.FLAG_NONE, "Events text");
         APMParameter param = new APMParameter();
         param.AddInt32(42);
         param.AddInt64(1UL << 40);
-        param.AddString("Job2 value");
+        param.AddString("Events value");
         module.EventParam(7, APM.EVENT_LEVEL_DEBUG, APM.FLAG_LEAVE, param);
         byte[] context = null;
         application.GetContext(ref context);
         application.ReleaseContext();
 
-        string events = "event module=\"Job2 Module\" event=7 description=\"Job2 Event\"";
+        string events = "event module=\"Events Module\" event=7 description=\"Events Event\"";
         Assert.Single(AgentLog.Own(AgentLog.Hex(context), events, "level=50 flags=1"));
-        Assert.Single(AgentLog.Own(AgentLog.Hex(context), events, "level=60 flags=0 values=\"Job2 text\""));
-        Assert.Single(AgentLog.Own(AgentLog.Hex(context), events, "level=70 flags=2 values=\"42;1099511627776;Job2 value\""));
+        Assert.Single(AgentLog.Own(AgentLog.Hex(context), events, "level=60 flags=0 values=\"Events text\""));
+        Assert.Single(AgentLog.Own(AgentLog.Hex(context), events, "level=70 flags=2 values=\"42;1099511627776;Events value\""));
     }
 
     [Fact]
     public void ContextAndSyncMarkCarryTheTransactionToAnotherThread()
     {
-        APMApplication application = new APMApplication("Job3 App", "Job3", "", "");
-        APMModule module = new APMModule("Job3 Module");
+        APMApplication application = new APMApplication("Transaction App", "Transaction", "", "");
+        APMModule module = new APMModule("Transaction Module");
         application.CreateContext("");
         byte[] context = null, syncMark = null;
         Assert.True(application.GetContext(ref context));
@@ -79,29 +79,29 @@ public class SdkTests
         });
 
         Assert.True(attached);
-        Assert.Single(AgentLog.Own(AgentLog.Hex(context), "event module=\"Job3 Module\""));
+        Assert.Single(AgentLog.Own(AgentLog.Hex(context), "event module=\"Transaction Module\""));
         Assert.Single(AgentLog.Own("sync-mark mark=" + AgentLog.Hex(syncMark)));
     }
 
     [Fact]
     public void ReportsReachTheAgent()
     {
-        APMApplication application = new APMApplication("Job4 App", "Job4", "", "");
+        APMApplication application = new APMApplication("Reports App", "Reports", "", "");
         byte[] data = new byte[1024];
-        application.Report("Job4 Filter", "Job4/Report", "Job4 description");
-        application.ReportValue("Job4/Report", "Job4 Key", "12");
-        application.ReportContent("Job4/Report", "job4.bin", "application/octet-stream", ref data);
+        application.Report("Reports Filter", "Reports/Report", "Reports description");
+        application.ReportValue("Reports/Report", "Reports Key", "12");
+        application.ReportContent("Reports/Report", "report.bin", "application/octet-stream", ref data);
         // The 32-bit library is missing here: its call throws and the 64-bit one sends the file.
         MemoryStream file = new MemoryStream(new byte[] { 1, 2, 3 });
         APM.has32BitLibrary = true;
-        application.ReportFile("Job4/Report", "job4.txt", "text/plain", file);
+        application.ReportFile("Reports/Report", "report.txt", "text/plain", file);
 
         Assert.Equal(0, Marshal.Release(Marshal.GetIUnknownForObject(file)));
 
-        Assert.Single(AgentLog.Own("report application=\"Job4 App\" filter=\"Job4 Filter\" key=\"Job4/Report\" description=\"Job4 description\""));
-        Assert.Single(AgentLog.Own("report-value application=\"Job4 App\" key=\"Job4/Report\" name=\"Job4 Key\" value=\"12\""));
-        Assert.Single(AgentLog.Own("report-content application=\"Job4 App\" key=\"Job4/Report\" file=\"job4.bin\" type=\"application/octet-stream\" size=1024"));
-        Assert.Single(AgentLog.Own("report-file application=\"Job4 App\" key=\"Job4/Report\" file=\"job4.txt\" type=\"text/plain\""));
+        Assert.Single(AgentLog.Own("report application=\"Reports App\" filter=\"Reports Filter\" key=\"Reports/Report\" description=\"Reports description\""));
+        Assert.Single(AgentLog.Own("report-value application=\"Reports App\" key=\"Reports/Report\" name=\"Reports Key\" value=\"12\""));
+        Assert.Single(AgentLog.Own("report-content application=\"Reports App\" key=\"Reports/Report\" file=\"report.bin\" type=\"application/octet-stream\" size=1024"));
+        Assert.Single(AgentLog.Own("report-file application=\"Reports App\" key=\"Reports/Report\" file=\"report.txt\" type=\"text/plain\""));
     }
 
     [Fact]
@@ -116,7 +116,7 @@ public class SdkTests
     [Fact]
     public void DetachedTransactionMovesToAnotherThread()
     {
-        APMApplication application = new APMApplication("Job6 App", "Job6", "", "");
+        APMApplication application = new APMApplication("Detach App", "Detach", "", "");
         application.CreateContext("");
         byte[] context = null;
         application.GetContext(ref context);
